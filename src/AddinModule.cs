@@ -589,12 +589,12 @@ namespace QualeLix
             byte[] IpcAnswer = new byte[4];
             string myIpcString = "GetUpradeAccountType";
 
-            // If the IPC call itself fails, the toggle is released but true is still returned.
-            // Callers therefore continue, with encryption effectively switched off.
+            // If the IPC call itself fails, the toggle is released and false is returned, so
+            // callers stop: the account could not be checked.
             if (!SendIpcMessageAndWaitForAnswer(myIpcString, ref IpcAnswer))
             {
                 adxRibbonButton_EncryptAttachments.Pressed = false;
-                return true;
+                return false;
             }
 
             //answer code received
