@@ -860,6 +860,7 @@ namespace QualeLix
             // Everything after the last backslash is cut off, leaving the install directory. A
             // missing value makes the cast produce null, and LastIndexOf then throws.
             AlsalorPath = (string)myRegistryKey.GetValue("Executable");
+            myRegistryKey.Close();
 
             // The check requires the backslash to be beyond index 1. A bare "C:\x" (backslash at
             // index 2) passes, while "\x" fails.
@@ -904,6 +905,11 @@ namespace QualeLix
                         //builds complete attachment path (temp dir + attachment name)
                         //add it to the list
                         sAttachmentFileName = sAttachmentTempFilesDir + sAttachmentFileName;
+                        //a name that an earlier attachment already took gets a folder of its own, so neither file is overwritten
+                        if (ListAttachmentsFilenames.Exists(delegate(string sListed) { return string.Equals(sListed, sAttachmentFileName, StringComparison.OrdinalIgnoreCase); }))
+                        {
+                            sAttachmentFileName = System.IO.Path.Combine(System.IO.Directory.CreateDirectory(sAttachmentTempFilesDir + System.IO.Path.GetRandomFileName()).FullName, System.IO.Path.GetFileName(sAttachmentFileName));
+                        }
                         ListAttachmentsFilenames.Add(sAttachmentFileName);
 
                     //save attachemnt to temp dir
@@ -1118,8 +1124,7 @@ namespace QualeLix
                 //check if anything is to be converted
                 if (ListAttachmentsFilenames.Count < 1)
                 {
-                    // The method returns before Marshal.ReleaseComObject is called on
-                    // mailAttachments, both here and when the IPC call fails below.
+                    Marshal.ReleaseComObject(mailAttachments);
                     return true;
                 }
 
@@ -1131,6 +1136,7 @@ namespace QualeLix
                 //SendIpcMessageAndWaitForAnswer does the UI messaging
                 if (!SendIpcMessageAndWaitForAnswer(myIpcString, ref IpcAnswer))
                 {
+                    Marshal.ReleaseComObject(mailAttachments);
                     return false;
                 }
 

@@ -174,14 +174,17 @@ namespace QualeLix.Tests
         [Fact]
         public void TheToggleEncryptsTheAttachmentsAndDecryptsThemBackButKeepsEmbeddedImages()
         {
-            string output = Run(install, "to:bob@example.com", "attach:" + PathOf("a.pdf"), "attach:" + PathOf("b.txt"), "embed:" + PathOf("logo.png"), Press, Press);
+            // a second attachment with the same name keeps its own contents
+            Directory.CreateDirectory(PathOf("copy"));
+            File.WriteAllText(PathOf(Path.Combine("copy", "a.pdf")), "third attachment");
+            string output = Run(install, "to:bob@example.com", "attach:" + PathOf("a.pdf"), "attach:" + PathOf("b.txt"), "embed:" + PathOf("logo.png"), "attach:" + PathOf(Path.Combine("copy", "a.pdf")), Press, Press);
             Assert.Equal(new[]
             {
-                Press + ": logo.png a.pdf.cfog b.txt.cfog",
-                Press + ": logo.png a.pdf b.txt",
+                Press + ": logo.png a.pdf.cfog b.txt.cfog a.pdf.cfog",
+                Press + ": logo.png a.pdf b.txt a.pdf",
                 "not sent",
             }, output.Trim().Split('\n'));
-            Assert.Equal(new[] { "image", "first attachment", "second attachment" }, new[] { Contents(1), Contents(2), Contents(3) });
+            Assert.Equal(new[] { "image", "first attachment", "second attachment", "third attachment" }, new[] { Contents(1), Contents(2), Contents(3), Contents(4) });
         }
 
         [Fact]
