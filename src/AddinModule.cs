@@ -387,7 +387,7 @@ namespace QualeLix
             this.adxRibbonButton_EncryptAttachments.Ribbons = AddinExpress.MSO.ADXRibbons.msrOutlookMailCompose;
             this.adxRibbonButton_EncryptAttachments.Size = AddinExpress.MSO.ADXRibbonXControlSize.Large;
             this.adxRibbonButton_EncryptAttachments.ToggleButton = true;
-            this.adxRibbonButton_EncryptAttachments.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButton1_OnClick);
+            this.adxRibbonButton_EncryptAttachments.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButton_EncryptAttachments_OnClick);
             // 
             // imageList1
             // 
@@ -412,7 +412,7 @@ namespace QualeLix
             this.adxRibbonButton_About.ImageTransparentColor = System.Drawing.Color.Transparent;
             this.adxRibbonButton_About.Ribbons = AddinExpress.MSO.ADXRibbons.msrOutlookMailCompose;
             this.adxRibbonButton_About.Size = AddinExpress.MSO.ADXRibbonXControlSize.Large;
-            this.adxRibbonButton_About.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButton3_OnClick);
+            this.adxRibbonButton_About.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButton_About_OnClick);
             // 
             // adxOutlookEvents
             // 
@@ -617,7 +617,7 @@ namespace QualeLix
             return true;
         }
 
-        private void adxRibbonButton1_OnClick(object sender, AddinExpress.MSO.IRibbonControl control, bool pressed)
+        private void adxRibbonButton_EncryptAttachments_OnClick(object sender, AddinExpress.MSO.IRibbonControl control, bool pressed)
         {
             string errorMessage = "Error encrypting attachment for the given Email address, Please contact owner of the address to create a Alsalor Account";
 
@@ -672,7 +672,7 @@ namespace QualeLix
             this.bDoNotTriggerIpcOnTogglePressedButton = false;
         }
 
-        private void adxRibbonButton3_OnClick(object sender, AddinExpress.MSO.IRibbonControl control, bool pressed)
+        private void adxRibbonButton_About_OnClick(object sender, AddinExpress.MSO.IRibbonControl control, bool pressed)
         {
             byte[] IpcAnswer = new byte[3];
 
