@@ -642,11 +642,11 @@ namespace QualeLix
                 //save wanted setting
                 if (pressed)
                 {
-                    this.SetCryptingWantedInRegistry(true);
+                    this.SetCryptingWanted(true);
                 }
                 else
                 {
-                    this.SetCryptingWantedInRegistry(false);
+                    this.SetCryptingWanted(false);
                 }
 
                 List<string> Recipients = new List<string>();
@@ -814,7 +814,7 @@ namespace QualeLix
             return myApplicationSettings.bEncryptingAttachmentsWanted;
         }
 
-        public bool SetCryptingWantedInRegistry(bool value)
+        public bool SetCryptingWanted(bool value)
         {
             ApplicationSettings myApplicationSettings = new ApplicationSettings();
 
@@ -826,8 +826,7 @@ namespace QualeLix
             try
             {
                 xmlSerializer = new XmlSerializer(typeof(ApplicationSettings));
-                // The config file is overwritten, not appended to. The method name mentions the
-                // registry, but the setting is written to this file.
+                // The config file is overwritten, not appended to.
                 myStreamWriter = new StreamWriter(System.Windows.Forms.Application.UserAppDataPath + @"\CloudfoggerOutlookAddin.config", false);
                 xmlSerializer.Serialize(myStreamWriter, myApplicationSettings);
             }

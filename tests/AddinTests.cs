@@ -39,7 +39,7 @@ namespace QualeLix.Tests
             File.WriteAllText(PathOf("b.txt"), "second attachment");
             File.WriteAllText(PathOf("logo.png"), "image");
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Alsalor", false);
-            new AddinModule().SetCryptingWantedInRegistry(false);
+            new AddinModule().SetCryptingWanted(false);
         }
 
         public void Dispose()
@@ -214,7 +214,7 @@ namespace QualeLix.Tests
             Assert.False(AddinModule.CurrentInstance.adxRibbonButton_EncryptAttachments.Pressed);
             Assert.Equal(new[] { "a.pdf" }, Attachments());
 
-            new AddinModule().SetCryptingWantedInRegistry(true);
+            new AddinModule().SetCryptingWanted(true);
             output = Run(install, "to:bob@example.com", "attach:" + PathOf("a.pdf"), "send");
             Assert.Equal(1, Count(output, "message: Your current Alsalor ID cannot be used"));
             Assert.False(mail.Sent);
@@ -240,7 +240,7 @@ namespace QualeLix.Tests
         [Fact]
         public void AMailWithoutRecipientsIsSentWithoutConversion()
         {
-            new AddinModule().SetCryptingWantedInRegistry(true);
+            new AddinModule().SetCryptingWanted(true);
             Run(install, "attach:" + PathOf("a.pdf"), "send");
             Assert.True(mail.Sent);
             Assert.Equal(new[] { "a.pdf" }, Attachments());
@@ -260,7 +260,7 @@ namespace QualeLix.Tests
         [Fact]
         public void WithoutAlsalorASendWithTheTogglePressedIsCancelled()
         {
-            new AddinModule().SetCryptingWantedInRegistry(true);
+            new AddinModule().SetCryptingWanted(true);
             string output = Run("to:bob@example.com", "attach:" + PathOf("a.pdf"), "send");
             Assert.Contains(NotInstalled, output);
             Assert.False(mail.Sent);
