@@ -57,10 +57,7 @@ namespace QualeLix
             public const uint PT_SYSTIME = 0x0040;
             public const uint PT_CLSID = 0x0048;
             public const uint PT_BINARY = 0x0102;
-            /// <summary>
-            /// MV_FLAG is ORed in twice, which is the same as ORing it once. The result is 0x101e.
-            /// </summary>
-            public const uint PT_MV_TSTRING = (MV_FLAG | PT_STRING8 | MV_FLAG);
+            public const uint PT_MV_TSTRING = (MV_FLAG | PT_STRING8);
 
             public const uint PR_SENDER_ADDRTYPE = ((0x0c1eu << 16) | PT_STRING8);
             public const uint PR_SENDER_EMAIL_ADDRESS = ((0x0c1fu << 16) | PT_STRING8);
@@ -505,7 +502,7 @@ namespace QualeLix
 
                     // The message is sent as UTF-16LE, so the byte length is twice the character
                     // count, including every embedded \0.
-                    byte[] ba = Encoding.Unicode.GetBytes(IpcMessage.ToString());
+                    byte[] ba = Encoding.Unicode.GetBytes(IpcMessage);
                     uint strbytelength = (uint)ba.Length;
 
                     bSuccessCConversionSendIpcMessageW = EVBERA_SendIpcMessage(ba,
@@ -564,9 +561,7 @@ namespace QualeLix
             Microsoft.Office.Interop.Outlook.Inspector ins = OutlookApp.ActiveInspector();
             if (ins != null)
             {
-                Microsoft.Office.Interop.Outlook._Inspector ins2 = null;
-                ins2 = ins;
-                currentMailItem = ins2.CurrentItem as Microsoft.Office.Interop.Outlook.MailItem;
+                currentMailItem = ins.CurrentItem as Microsoft.Office.Interop.Outlook.MailItem;
             }
         }
 
@@ -1055,7 +1050,7 @@ namespace QualeLix
                 if (IpcAnswer[i] == 3 ||
                         IpcAnswer[i] == 1)
                 {
-                    string tmpString = ListAttachmentsFilenames[i].ToString();
+                    string tmpString = ListAttachmentsFilenames[i];
 
                     //if file has been encrypted, add .cfog at the end
                     if (IpcAnswer[i] == 1)
@@ -1248,7 +1243,7 @@ namespace QualeLix
                         // ResolveName may replace the prop array with its own. The property count
                         // and pointer are therefore read back from the ADRENTRY afterwards, not
                         // from the local buffer.
-                        if (iAddrBook.ResolveName(0, MAPI.MAPI_DIALOG, (string)null, lpAdrList) == MAPI.S_OK)
+                        if (iAddrBook.ResolveName(0, MAPI.MAPI_DIALOG, null, lpAdrList) == MAPI.S_OK)
                         {
                             SPropValue p = new SPropValue();
 
@@ -1375,7 +1370,7 @@ namespace QualeLix
                                 if (iSession != null)
                                 {
                                     IntPtr lpAddrBook = IntPtr.Zero;
-                                    int result = iSession.OpenAddressBook(0, IntPtr.Zero, MAPI.AB_NO_DIALOG, out lpAddrBook);
+                                    iSession.OpenAddressBook(0, IntPtr.Zero, MAPI.AB_NO_DIALOG, out lpAddrBook);
                                     if (lpAddrBook != IntPtr.Zero)
                                     {
                                         try
