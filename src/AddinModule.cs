@@ -567,12 +567,12 @@ namespace QualeLix
 
         private bool checkAlsalorAccount(bool showUi)
         {
-            string sMessageAlsalorErrorReading1 = "Your current Alsalor ID cannot be used to share fogged files. To upgrade to a \"Alsalor\" account go to the Alsalor preferences dialog and select Account tab. The button \"Convert ID to Account\" upgrades your ID. At the moment all attachments are sent unencrypted!";
+            string sMessageAlsalorIdCannotBeUsed = "Your current Alsalor ID cannot be used to share fogged files. To upgrade to a \"Alsalor\" account go to the Alsalor preferences dialog and select Account tab. The button \"Convert ID to Account\" upgrades your ID. At the moment all attachments are sent unencrypted!";
 
             switch (ci.CompareInfo.LCID)
             {
                 case 1031: //German (Germany)
-                    sMessageAlsalorErrorReading1 = "Ihre derzeitige Alsalor ID kann nicht benutzt werden, um gefoggte Dateien zu verteilen. Aktualisieren Sie dazu einfach auf ein Alsalor Konto, indem Sie in den Einstellungen von Alsalor den Reiter \"Kontodetails\" auswählen und dann den Schalter \"Konvertiere ID\" anklicken. Im Moment werden alle Anhänge unverschlüsselt versendet!";
+                    sMessageAlsalorIdCannotBeUsed = "Ihre derzeitige Alsalor ID kann nicht benutzt werden, um gefoggte Dateien zu verteilen. Aktualisieren Sie dazu einfach auf ein Alsalor Konto, indem Sie in den Einstellungen von Alsalor den Reiter \"Kontodetails\" auswählen und dann den Schalter \"Konvertiere ID\" anklicken. Im Moment werden alle Anhänge unverschlüsselt versendet!";
                     break;
                 case 3082: //Spanish - Spain (Modern Sort)
                 case 1036: //Fench - France
@@ -603,7 +603,7 @@ namespace QualeLix
                     adxRibbonButton_EncryptAttachments.Pressed = false;
                     if (showUi)
                     {
-                        MessageBox.Show(sMessageAlsalorErrorReading1, "Alsalor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(sMessageAlsalorIdCannotBeUsed, "Alsalor", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     return false;
                 }
@@ -999,11 +999,11 @@ namespace QualeLix
                 }
 
                 //get index of current attachment
-                //Index depends on attachment type! GetStringListOfAttachmentsAndSaveFiles remembers type
+                //Index depends on attachment type! GetStringListOfAttachmentsAndSaveAttachments remembers type
                 bool bCurrentAttachmentEmbeddedImage = IsEmbeddedImageAttachment(mailAttachments[1 + iCountEmbeddedImages], email);
 
                 //only remove current attachment, if it was fogged or defogged
-                //table order was built up in GetStringListOfAttachmentsAndSaveFiles, some checks to this point have been equal
+                //table order was built up in GetStringListOfAttachmentsAndSaveAttachments, some checks to this point have been equal
                 if (IpcAnswer[iIndexIpcAnswer] == 3 ||
                         IpcAnswer[iIndexIpcAnswer] == 1)
                 {
@@ -1282,10 +1282,10 @@ namespace QualeLix
                                                 // The multi-valued proxy list uses the same layout:
                                                 // the low half is the string count and the high half
                                                 // points to an array of 4-byte ANSI string pointers.
-                                                int dwCalues = (int)(smtpProperty.Value & 0xFFFFFFFF);
+                                                int dwValues = (int)(smtpProperty.Value & 0xFFFFFFFF);
                                                 IntPtr pszSmtpAddressString = new IntPtr(smtpProperty.Value >> 32);
 
-                                                for (int iSMTP = 0; iSMTP < dwCalues; iSMTP++)
+                                                for (int iSMTP = 0; iSMTP < dwValues; iSMTP++)
                                                 {
                                                     intPtrEmailAddressValue = new IntPtr(Marshal.ReadInt32(new IntPtr(pszSmtpAddressString.ToInt32() + (4 * iSMTP))));
                                                     smtpAddress = Marshal.PtrToStringAnsi(intPtrEmailAddressValue);
